@@ -108,7 +108,7 @@ namespace Telrarix.Laser.Bot.Bot
         {
             if (IsAdmin(userId))
             {
-                await bot.SendTextMessageAsync(
+                await bot.SendMessage(
                     chatId: chatId,
                     text: "Выбери действие:",
                     replyMarkup: MainMenuKeyboard(),
@@ -117,7 +117,7 @@ namespace Telrarix.Laser.Bot.Bot
             }
             else
             {
-                await bot.SendTextMessageAsync(
+                await bot.SendMessage(
                     chatId: chatId,
                     text: "Выбери действие:",
                     cancellationToken: ct
@@ -129,7 +129,7 @@ namespace Telrarix.Laser.Bot.Bot
         {
             if (query.Message == null)
             {
-                await bot.AnswerCallbackQueryAsync(query.Id, cancellationToken: ct);
+                await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                 return;
             }
 
@@ -146,14 +146,14 @@ namespace Telrarix.Laser.Bot.Bot
                         return;
                     }
                     BotData.LogAdminAction(userId, "open_admin_panel");
-                    await bot.EditMessageTextAsync(
+                    await bot.EditMessageText(
                         chatId: chatId,
                         messageId: messageId,
                         text: "⚙ Панель администратора\nВыбери действие:",
                         replyMarkup: AdminPanelKeyboard(),
                         cancellationToken: ct
                     );
-                    await bot.AnswerCallbackQueryAsync(query.Id, cancellationToken: ct);
+                    await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
 
                 case "server_stats":
@@ -163,14 +163,14 @@ namespace Telrarix.Laser.Bot.Bot
                         return;
                     }
                     BotData.LogAdminAction(userId, "view_server_stats");
-                    await bot.EditMessageTextAsync(
+                    await bot.EditMessageText(
                         chatId: chatId,
                         messageId: messageId,
                         text: BuildStatsText(),
                         replyMarkup: StatsKeyboard(),
                         cancellationToken: ct
                     );
-                    await bot.AnswerCallbackQueryAsync(query.Id, cancellationToken: ct);
+                    await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
 
                 case "stats_refresh":
@@ -181,7 +181,7 @@ namespace Telrarix.Laser.Bot.Bot
                     }
                     try
                     {
-                        await bot.EditMessageTextAsync(
+                        await bot.EditMessageText(
                             chatId: chatId,
                             messageId: messageId,
                             text: BuildStatsText(),
@@ -190,7 +190,7 @@ namespace Telrarix.Laser.Bot.Bot
                         );
                     }
                     catch (ApiRequestException) { }
-                    await bot.AnswerCallbackQueryAsync(query.Id, "Обновлено", cancellationToken: ct);
+                    await bot.AnswerCallbackQuery(query.Id, "Обновлено", cancellationToken: ct);
                     break;
 
                 case "res_menu":
@@ -200,14 +200,14 @@ namespace Telrarix.Laser.Bot.Bot
                         return;
                     }
                     ResourceCommand.Cancel(chatId, userId);
-                    await bot.EditMessageTextAsync(
+                    await bot.EditMessageText(
                         chatId: chatId,
                         messageId: messageId,
                         text: "💰 Ресурсы\nВыберите ресурс:",
                         replyMarkup: ResourceCommand.ResourcesMenuKeyboard(),
                         cancellationToken: ct
                     );
-                    await bot.AnswerCallbackQueryAsync(query.Id, cancellationToken: ct);
+                    await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
 
                 case "back_admin":
@@ -217,21 +217,21 @@ namespace Telrarix.Laser.Bot.Bot
                         return;
                     }
                     ResourceCommand.Cancel(chatId, userId);
-                    await bot.EditMessageTextAsync(
+                    await bot.EditMessageText(
                         chatId: chatId,
                         messageId: messageId,
                         text: "⚙ Панель администратора\nВыбери действие:",
                         replyMarkup: AdminPanelKeyboard(),
                         cancellationToken: ct
                     );
-                    await bot.AnswerCallbackQueryAsync(query.Id, cancellationToken: ct);
+                    await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
 
                 case "back_main":
                     ResourceCommand.Cancel(chatId, userId);
                     if (IsAdmin(userId))
                     {
-                        await bot.EditMessageTextAsync(
+                        await bot.EditMessageText(
                             chatId: chatId,
                             messageId: messageId,
                             text: "Выбери действие:",
@@ -241,14 +241,14 @@ namespace Telrarix.Laser.Bot.Bot
                     }
                     else
                     {
-                        await bot.EditMessageTextAsync(
+                        await bot.EditMessageText(
                             chatId: chatId,
                             messageId: messageId,
                             text: "Выбери действие:",
                             cancellationToken: ct
                         );
                     }
-                    await bot.AnswerCallbackQueryAsync(query.Id, cancellationToken: ct);
+                    await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
 
                 default:
@@ -259,14 +259,14 @@ namespace Telrarix.Laser.Bot.Bot
                     }
                     if (await ResourceCommand.HandleCallbackAsync(bot, query, ct))
                         return;
-                    await bot.AnswerCallbackQueryAsync(query.Id, cancellationToken: ct);
+                    await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
             }
         }
 
         private static async Task Deny(ITelegramBotClient bot, CallbackQuery query, CancellationToken ct)
         {
-            await bot.AnswerCallbackQueryAsync(
+            await bot.AnswerCallbackQuery(
                 query.Id,
                 "Нет доступа.",
                 showAlert: true,

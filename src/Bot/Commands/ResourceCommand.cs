@@ -10,7 +10,7 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using Telrarix.Laser.Bot.DataBase;
 using Telrarix.Laser.Bot.Utils;
-using static Telrarix.Laser.Bot.Bot.Commands.Start;
+using static Telrarix.Laser.Bot.Start;
 
 namespace Telrarix.Laser.Bot.Bot.Commands;
 
@@ -304,7 +304,7 @@ public abstract class ResourceCommand
         {
             try
             {
-                await bot.DeleteMessageAsync(new ChatId(dialog.ChatId), dialog.PromptMessageId, ct);
+                await bot.DeleteMessage(new ChatId(dialog.ChatId), dialog.PromptMessageId, ct);
             }
             catch (Exception)
             {
@@ -312,7 +312,7 @@ public abstract class ResourceCommand
             dialog.PromptMessageId = 0;
         }
 
-        Message sent = await bot.SendTextMessageAsync(new ChatId(dialog.ChatId), text, replyMarkup: keyboard, cancellationToken: ct);
+        Message sent = await bot.SendMessage(new ChatId(dialog.ChatId), text, replyMarkup: keyboard, cancellationToken: ct);
         dialog.PromptMessageId = sent.MessageId;
     }
 
@@ -320,7 +320,7 @@ public abstract class ResourceCommand
     {
         try
         {
-            await bot.EditMessageTextAsync(new ChatId(chatId), messageId, text, replyMarkup: keyboard, cancellationToken: ct);
+            await bot.EditMessageText(new ChatId(chatId), messageId, text, replyMarkup: keyboard, cancellationToken: ct);
         }
         catch (ApiRequestException)
         {
@@ -329,7 +329,7 @@ public abstract class ResourceCommand
 
     private static Task Ack(ITelegramBotClient bot, CallbackQuery query, CancellationToken ct, string? text = null)
     {
-        return bot.AnswerCallbackQueryAsync(query.Id, text, cancellationToken: ct);
+        return bot.AnswerCallbackQuery(query.Id, text, cancellationToken: ct);
     }
 
     /// <summary>Главная клавиатура раздела «Ресурсы»: по кнопке на каждый ресурс + «Назад» в админ-меню.</summary>
