@@ -32,7 +32,7 @@ namespace Telrarix.Laser.Bot.Bot
 
         public static void Init(string token)
         {
-            _client = new TelegramBotClient(token);
+            _client = new TelegramBotClient(new TelegramBotClientOptions(token, Configuration.Instance.BotApiUrl));
             _cts = new CancellationTokenSource();
 
             ReceiverOptions receiverOptions = new ReceiverOptions

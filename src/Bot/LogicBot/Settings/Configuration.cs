@@ -19,6 +19,7 @@ namespace Telrarix.Laser.Bot.Settings
         [JsonProperty("mysql_password")] public readonly string MySqlPassword;
         [JsonProperty("mysql_name")] public readonly string MySqlName;
         [JsonProperty("table_prefix")] public readonly string TablePrefix;
+        [JsonProperty("bot_api_url")] public readonly string BotApiUrl;
 
         public bool HasAdmins
         {
