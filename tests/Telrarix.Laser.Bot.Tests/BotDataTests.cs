@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Telrarix.Laser.Bot.Tests
 {
+    [Collection("bot")]
     public class BotDataTests
     {
         [Fact]
