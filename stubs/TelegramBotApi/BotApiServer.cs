@@ -212,6 +212,7 @@ namespace TelegramBotApi
             while (true)
             {
                 Task queued;
+                TimeSpan left;
                 lock (_lock)
                 {
                     if (offset > _confirmedOffset)
@@ -220,14 +221,14 @@ namespace TelegramBotApi
                         _updates.RemoveAll(u => (int)u["update_id"] < offset);
                         Monitor.PulseAll(_lock);
                     }
-                    TimeSpan left = deadline - DateTime.UtcNow;
+                    left = deadline - DateTime.UtcNow;
                     if (_updates.Count > 0 || left <= TimeSpan.Zero)
                         return new JsonArray(_updates.Select(u => (JsonNode)u.DeepClone()).ToArray());
                     if (_queued.Task.IsCompleted)
                         _queued = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                     queued = _queued.Task;
                 }
-                await Task.WhenAny(queued, Task.Delay(deadline - DateTime.UtcNow));
+                await Task.WhenAny(queued, Task.Delay(left));
             }
         }
 
