@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Telrarix.Laser.Bot.Tests
 {
+    // Хранилище настроек бота (<prefix>kv_store).
     [Collection("bot")]
     public class BotDataTests
     {

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Telrarix.Laser.Bot.Tests
 {
+    // /start, панель админа, статистика, меню ресурсов и отказ не-админу — как их видит пользователь Telegram.
     [Collection("bot")]
     public class ChatTests
     {

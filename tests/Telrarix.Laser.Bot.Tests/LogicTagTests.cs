@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Telrarix.Laser.Bot.Tests
 {
+    // Перевод тэгов игрока в accountId и обратно, проверка введённого тэга.
     public class LogicTagTests
     {
         [Fact]

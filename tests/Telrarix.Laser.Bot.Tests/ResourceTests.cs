@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Telrarix.Laser.Bot.Tests
 {
+    // Выдача, изъятие и просмотр ресурсов через диалог бота; ошибки ввода и навигация диалога.
     [Collection("bot")]
     public class ResourceTests
     {

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Telrarix.Laser.Bot.Tests
 {
+    // Запуск бота через Start.Run и его отказы.
     [Collection("bot")]
     public class StartTests
     {
