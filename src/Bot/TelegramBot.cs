@@ -1,11 +1,8 @@
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Telrarix.Laser.Bot;
 using Telrarix.Laser.Bot.DataBase;
 using Telrarix.Laser.Bot.Settings;
 using Telegram.Bot;

@@ -1,5 +1,3 @@
-using System;
-
 namespace Telrarix.Laser.Bot.Utils
 {
     // Исход проверки тэга вместе с текстом ошибки.

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace Telrarix.Laser.Bot.Utils;
 
 /// <summary>Результат проверки введённого тэга игрока.</summary>

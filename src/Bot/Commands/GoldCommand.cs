@@ -1,6 +1,3 @@
-using Telrarix.Laser.Bot.DataBase;
-using Telrarix.Laser.Bot.Settings;
-
 namespace Telrarix.Laser.Bot.Bot.Commands
 {
     public sealed class GoldCommand : ResourceCommand

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Telegram.Bot;
 using Telegram.Bot.Exceptions;
 using Telegram.Bot.Types;
-using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using Telrarix.Laser.Bot.DataBase;
 using Telrarix.Laser.Bot.Utils;
