@@ -58,7 +58,7 @@ namespace Telrarix.Laser.Bot.Bot
         {
             try
             {
-                if ((update.Message?.Text != null))
+                if (update.Message?.Text != null)
                 {
                     string text = update.Message.Text;
                     string command = text.Split(' ')[0].Split('@')[0];
@@ -73,7 +73,7 @@ namespace Telrarix.Laser.Bot.Bot
                         await ResourceCommand.HandleTextAsync(bot, update.Message, ct);
                     }
                 }
-                else if ((update.CallbackQuery != null))
+                else if (update.CallbackQuery != null)
                 {
                     await HandleCallback(bot, update.CallbackQuery, ct);
                 }
@@ -136,7 +136,7 @@ namespace Telrarix.Laser.Bot.Bot
 
             switch (query.Data)
             {
-                case "admin_panel":
+                case CbAdminPanel:
                     if (!IsAdmin(userId))
                     {
                         await Deny(bot, query, ct);
@@ -153,7 +153,7 @@ namespace Telrarix.Laser.Bot.Bot
                     await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
 
-                case "server_stats":
+                case CbServerStats:
                     if (!IsAdmin(userId))
                     {
                         await Deny(bot, query, ct);
@@ -170,7 +170,7 @@ namespace Telrarix.Laser.Bot.Bot
                     await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
 
-                case "stats_refresh":
+                case CbStatsRefresh:
                     if (!IsAdmin(userId))
                     {
                         await Deny(bot, query, ct);
@@ -190,7 +190,7 @@ namespace Telrarix.Laser.Bot.Bot
                     await bot.AnswerCallbackQuery(query.Id, "Обновлено", cancellationToken: ct);
                     break;
 
-                case "res_menu":
+                case CbResources:
                     if (!IsAdmin(userId))
                     {
                         await Deny(bot, query, ct);
@@ -200,14 +200,14 @@ namespace Telrarix.Laser.Bot.Bot
                     await bot.EditMessageText(
                         chatId: chatId,
                         messageId: messageId,
-                        text: "💰 Ресурсы\nВыберите ресурс:",
+                        text: ResourceCommand.ResourcesMenuText,
                         replyMarkup: ResourceCommand.ResourcesMenuKeyboard(),
                         cancellationToken: ct
                     );
                     await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
 
-                case "back_admin":
+                case CbBackToAdmin:
                     if (!IsAdmin(userId))
                     {
                         await Deny(bot, query, ct);
@@ -224,7 +224,7 @@ namespace Telrarix.Laser.Bot.Bot
                     await bot.AnswerCallbackQuery(query.Id, cancellationToken: ct);
                     break;
 
-                case "back_main":
+                case CbBackToMain:
                     ResourceCommand.Cancel(chatId, userId);
                     if (IsAdmin(userId))
                     {

@@ -170,7 +170,7 @@ public abstract class ResourceCommand
                 PromptMessageId = messageId
             };
 
-            await Edit(bot, chatId, messageId, "❔Введите тэг игрока:", CancelKeyboard(), ct);
+            await Edit(bot, chatId, messageId, LogicTag.EnterTagMessage, CancelKeyboard(), ct);
             await Ack(bot, query, ct);
             return true;
         }
@@ -183,7 +183,7 @@ public abstract class ResourceCommand
                 dialog.AccountId = 0;
                 dialog.PromptMessageId = messageId;
 
-                await Edit(bot, chatId, messageId, "❔Введите тэг игрока:", CancelKeyboard(), ct);
+                await Edit(bot, chatId, messageId, LogicTag.EnterTagMessage, CancelKeyboard(), ct);
             }
             else
             {
@@ -217,7 +217,7 @@ public abstract class ResourceCommand
         PlayerInfo? player = GetPlayer(check.AccountId);
         if (player == null)
         {
-            await Prompt(bot, dialog, "❌ Такого игрока нету в базе данных, повторите еще раз:", CancelKeyboard(), ct);
+            await Prompt(bot, dialog, LogicTag.PlayerNotFoundMessage, CancelKeyboard(), ct);
             return;
         }
 
@@ -346,7 +346,7 @@ public abstract class ResourceCommand
 
         rows.Add(new List<InlineKeyboardButton>
         {
-            InlineKeyboardButton.WithCallbackData(BackButton, "back_admin")
+            InlineKeyboardButton.WithCallbackData(BackButton, TelegramBot.CbBackToAdmin)
         });
 
         return new InlineKeyboardMarkup(rows);
@@ -359,7 +359,7 @@ public abstract class ResourceCommand
             new() { InlineKeyboardButton.WithCallbackData(GiveButtonText, CbGive) },
             new() { InlineKeyboardButton.WithCallbackData(TakeButtonText, CbTake) },
             new() { InlineKeyboardButton.WithCallbackData(ViewButtonText, CbView) },
-            new() { InlineKeyboardButton.WithCallbackData(BackButton, "res_menu") }
+            new() { InlineKeyboardButton.WithCallbackData(BackButton, TelegramBot.CbResources) }
         });
     }
 
@@ -384,7 +384,7 @@ public abstract class ResourceCommand
     {
         return new InlineKeyboardMarkup(new[]
         {
-            new[] { InlineKeyboardButton.WithCallbackData(MainMenuButton, "back_main") }
+            new[] { InlineKeyboardButton.WithCallbackData(MainMenuButton, TelegramBot.CbBackToMain) }
         });
     }
 
