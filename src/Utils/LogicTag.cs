@@ -126,15 +126,14 @@ namespace Telrarix.Laser.Bot.Utils
             if (value < 0)
                 return null;
 
-            const int bufferLength = MaxTagLength;
-            char[] tag = new char[bufferLength];
+            char[] tag = new char[MaxTagLength];
 
-            for (int i = bufferLength - 1; i >= 0; i--)
+            for (int i = MaxTagLength - 1; i >= 0; i--)
             {
                 tag[i] = ConversionChars[(int)(value % ConversionChars.Length)];
                 value /= ConversionChars.Length;
                 if (value == 0)
-                    return new string(tag, i, bufferLength - i);
+                    return new string(tag, i, MaxTagLength - i);
             }
 
             return new string(tag);
